@@ -148,12 +148,12 @@ internal sealed class VirtualizorSender
         HttpStatusCode status,
         string text)
     {
-        // Anything outside 200-299 fails. For example, 404 is Unexpected and 503 is Upstream.
+        // Anything outside 200-299 fails. For example, 404 is Unexpected and 503 is ServerError.
         if ((int)status is < 200 or > 299)
         {
-            // ADR-011: 4xx is Unexpected; only 5xx is Upstream.
+            // ADR-011: 4xx is Unexpected; only 5xx is ServerError.
             var kind = (int)status >= 500
-                ? VirtualizorApiFailureKind.Upstream
+                ? VirtualizorApiFailureKind.ServerError
                 : VirtualizorApiFailureKind.Unexpected;
             throw new VirtualizorApiException(kind, call.Operation, status, "unexpected answer");
         }

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using Hostpanel.Sdk;
 using Hostpanel.Sdk.Plugins.Store;
 using Renrelia.Hostpanel.Plugins.Virtualizor.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Virtualizor.Domain;
