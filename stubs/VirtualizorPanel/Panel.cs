@@ -79,11 +79,9 @@ public sealed class Panel(PanelSettings settings)
             return new JsonObject { ["status"] = status };
         }
 
-        var (order, named) = new[] { "action", "suspend", "unsuspend", "delete" }
-            .Where(args.ContainsKey)
-            .Select(name => (name, name == "action" ? "vpsid" : name))
-            .FirstOrDefault();
-        if (order is null)
+        // A power order names its server by vpsid; suspend, unsuspend and delete by themselves.
+        var named = args.ContainsKey("action") ? "vpsid" : new[] { "suspend", "unsuspend", "delete" }.FirstOrDefault(args.ContainsKey);
+        if (named is null)
         {
             return new JsonObject { ["vs"] = Keyed(Page(_servers.Values, args), server => server.Id, Row) };
         }
@@ -93,7 +91,7 @@ public sealed class Panel(PanelSettings settings)
             return Error("no such server");
         }
 
-        switch (order == "action" ? args["action"] : order)
+        switch (args.GetValueOrDefault("action") ?? named)
         {
             case "start" or "restart" when server.Suspended:
                 return Error("the server is suspended");
