@@ -133,7 +133,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         var plans = new Dictionary<int, VirtualizorPlan>();
 
         // Ended by an incomplete page, bounded by the page limit all the same.
-        for (int page = 0; page <= _limits.MaxPages; page++)
+        for (int page = 1; page <= _limits.MaxPages; page++)
         {
             VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
                 VirtualizorCall.Get("list plans", "plans", Arg("page", page), Arg("reslen", _limits.PageSize)),
@@ -149,8 +149,8 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
             }
 
             // Same rule as the server listing: a page with fewer raw rows than PageSize is the
-            // last. The loop reads pages 0 through MaxPages, which is MaxPages + 1 requests at
-            // most.
+            // last. The loop reads pages 1 through MaxPages, as the server listing does, which is
+            // MaxPages requests at most.
             if (VirtualizorWireMapper.Rows(answer.Value.Root, "plans").Count() < _limits.PageSize)
             {
                 return VirtualizorResult<IReadOnlyList<VirtualizorPlan>>.Accept(plans.Values.ToList());

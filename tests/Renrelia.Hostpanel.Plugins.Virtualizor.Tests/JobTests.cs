@@ -158,9 +158,17 @@ public sealed class JobTests
     [Fact]
     public async Task List_plans_names_each_plan_by_its_id_with_sizes_in_bytes()
     {
+        var pages = new List<string>();
+        _h.Handler.Instead = args =>
+        {
+            pages.Add(args["page"]);
+            return null;
+        };
+
         var plans = await _h.Provider().ListPlansAsync(new VirtualServerCatalogContext(_h.Server), default);
 
         Assert.Equal(new VirtualServerPlan("2", "Large", 4, 4096L << 20, 80L << 30), plans.Value![1]);
+        Assert.Equal(["1"], pages);
     }
 
     [Fact]
