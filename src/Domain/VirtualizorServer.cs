@@ -17,10 +17,10 @@ namespace Renrelia.Hostpanel.Plugins.Virtualizor.Domain;
 /// The primary IPv6 address the guest holds, or <see langword="null"/> when it holds none.
 /// </param>
 /// <param name="RamMb">
-/// The guest's memory in bytes, or <see langword="null"/> when the panel withheld it.
+/// The guest's memory in megabytes, or <see langword="null"/> when the panel withheld it.
 /// </param>
 /// <param name="DiskGb">
-/// The guest's disk in bytes, or <see langword="null"/> when the panel withheld it.
+/// The guest's disk in gigabytes, or <see langword="null"/> when the panel withheld it.
 /// </param>
 public sealed record VirtualizorServer(
     int Id,

@@ -226,7 +226,7 @@ internal static class VirtualizorWireMapper
     public static long NewestTask(JsonElement root) =>
         Rows(root, "tasks").Select(pair => Long(pair.Value, "actid") ?? 0).DefaultIfEmpty(0).Max();
 
-    /// <summary>Identifier a rebuild replied with, inside its new-server instructions.</summary>
+    /// <summary>Identifier a create replied with, inside its new-server instructions.</summary>
     public static int? CreatedId(JsonElement root) =>
         root.TryGetProperty("vs_info", out var created) ? Id(created, "vpsid") : null;
 
