@@ -2,7 +2,7 @@ using Renrelia.Hostpanel.Plugins.Virtualizor.Domain.Enums;
 
 namespace Renrelia.Hostpanel.Plugins.Virtualizor.Infrastructure;
 
-/// <summary>Wire-shaped facts of one request to the Virtualizor API URL (ADR-011) -
+/// <summary>Wire-shaped facts of one request to the Virtualizor API URL -
 /// the query and, when present, the form fields. No runtime behaviour; the sender maps it to
 /// HTTP.</summary>
 internal sealed record VirtualizorCall(
@@ -29,12 +29,12 @@ internal sealed record VirtualizorCall(
         IReadOnlyList<KeyValuePair<string, string>> form)
         => new(operation, query, form);
 
-    /// <summary>The signature fields appear in no log line (ADR-011).</summary>
+    /// <summary>The signature fields appear in no log line.</summary>
     public override string ToString()
         => $"VirtualizorCall {{ Operation = {Operation}, Form = {(Form == null ? "none" : "***")} }}";
 }
 
 /// <summary>The typed success value of a guest's power query. Named rather than the bare enum:
-/// ADR-011 requests a distinct type per answer, so a second query that also answers a state
+/// a distinct type per answer, so a second query that also answers a state
 /// cannot silently alias this one.</summary>
 internal sealed record VirtualizorPowerReading(VirtualizorPowerState State);

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Renrelia.Hostpanel.Plugins.Virtualizor.Infrastructure;
 
-/// <summary>The wire edge (ADR-011 #3): the only type that talks to the Virtualizor API, the one
+/// <summary>The wire edge: the only type that talks to the Virtualizor API, the one
 /// owner of the panel's body shape. It flattens a <see cref="VirtualizorCall"/> into an HTTP
 /// request, sends it through the shared <see cref="PluginHttp"/> transport, and turns the
 /// answer into a classified <see cref="VirtualizorResult{T}"/>.</summary>
@@ -121,7 +121,7 @@ internal sealed class VirtualizorSender
             : new VirtualizorApiException(kind, call.Operation, detail);
     }
 
-    /// <summary>The sender's exact redirect-or-wrong-host shape: a <b>3xx</b> is the panel
+    /// <summary>Refuses a redirect or an answer from another host: a <b>3xx</b> is the panel
     /// sending the query somewhere else rather than answering, and a final request URI on
     /// another host is the same thing - so neither is an accepted body.
     /// <see cref="PluginHttp.EnsureFinalHost"/> carries the host half of the rule; the status
@@ -142,7 +142,7 @@ internal sealed class VirtualizorSender
         PluginHttp.EnsureFinalHost(response, _endpoint.BaseAddress);
     }
 
-    /// <summary>The sender's exact status + `error` classification shape.</summary>
+    /// <summary>Classifies the answer by its status and its `error` field.</summary>
     private VirtualizorResult<VirtualizorAnswer> Classify(
         VirtualizorCall call,
         HttpStatusCode status,
@@ -151,7 +151,7 @@ internal sealed class VirtualizorSender
         // Anything outside 200-299 fails. For example, 404 is Unexpected and 503 is ServerError.
         if ((int)status is < 200 or > 299)
         {
-            // ADR-011: 4xx is Unexpected; only 5xx is ServerError.
+            // 4xx is Unexpected; only 5xx is ServerError.
             var kind = (int)status >= 500
                 ? VirtualizorApiFailureKind.ServerError
                 : VirtualizorApiFailureKind.Unexpected;

@@ -4,7 +4,7 @@ using System.Text;
 namespace Renrelia.Hostpanel.Plugins.Virtualizor.Infrastructure;
 
 /// <summary>The panel's canonical authentication: a fresh eight-character salt beside the MD5 of
-/// the password and that salt, both lowercase (ADR-011).</summary>
+/// the password and that salt, both lowercase.</summary>
 internal static class VirtualizorSignature
 {
     /// <summary>
