@@ -1,6 +1,7 @@
 using Renrelia.Hostpanel.Plugins.Virtualizor.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Virtualizor.Domain;
 using Renrelia.Hostpanel.Plugins.Virtualizor.Domain.Enums;
+using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Provisioning;
 using Microsoft.Extensions.Logging;
 
@@ -113,7 +114,7 @@ internal sealed class VirtualizorPowerOperations
         // remains the job of StartAsync.
         if (server.Power == VirtualizorPowerState.Stopped)
         {
-            return PanelActionResult.Refused(global::Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason.ActionNotAvailable);
+            return PanelActionResult.Refused(PanelRefusalReason.ActionNotAvailable);
         }
 
         var restarted = await api.RestartAsync(server, ct);

@@ -1,3 +1,4 @@
+using Hostpanel.Sdk.Plugins.VirtualServers;
 using Renrelia.Hostpanel.Plugins.Virtualizor.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Virtualizor.Domain;
 using Renrelia.Hostpanel.Plugins.Virtualizor.Domain.Enums;
@@ -164,7 +165,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
     }
 
     /// <inheritdoc />
-    public async Task<VirtualizorResult<IReadOnlyList<global::Hostpanel.Sdk.Plugins.VirtualServers.VirtualServerImage>>> ListImagesAsync(
+    public async Task<VirtualizorResult<IReadOnlyList<VirtualServerImage>>> ListImagesAsync(
         CancellationToken ct)
     {
         VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
@@ -172,8 +173,8 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
             ct);
 
         return answer.Failure is { } failure
-            ? VirtualizorResult<IReadOnlyList<global::Hostpanel.Sdk.Plugins.VirtualServers.VirtualServerImage>>.Fail(failure)
-            : VirtualizorResult<IReadOnlyList<global::Hostpanel.Sdk.Plugins.VirtualServers.VirtualServerImage>>.Accept(
+            ? VirtualizorResult<IReadOnlyList<VirtualServerImage>>.Fail(failure)
+            : VirtualizorResult<IReadOnlyList<VirtualServerImage>>.Accept(
                 VirtualizorWireMapper.Images(answer.Value.Root));
     }
 

@@ -1,4 +1,6 @@
+using Hostpanel.Sdk.Plugins.VirtualServers;
 using Renrelia.Hostpanel.Plugins.Virtualizor.Domain;
+using Renrelia.Hostpanel.Plugins.Virtualizor.Domain.Enums;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -21,7 +23,7 @@ public interface IVirtualizorApi
 
     Task<VirtualizorResult<IReadOnlyList<VirtualizorPlan>>> ListPlansAsync(CancellationToken ct);
 
-    Task<VirtualizorResult<IReadOnlyList<global::Hostpanel.Sdk.Plugins.VirtualServers.VirtualServerImage>>> ListImagesAsync(CancellationToken ct);
+    Task<VirtualizorResult<IReadOnlyList<VirtualServerImage>>> ListImagesAsync(CancellationToken ct);
 
     Task<VirtualizorResult<VirtualizorCreatedServer>> CreateServerAsync(VirtualizorNewServer server, CancellationToken ct);
 
@@ -57,5 +59,5 @@ public interface IVirtualizorApi
     /// <summary>
     /// Nullable, so callers must handle a missing state as well as the three enum values.
     /// </summary>
-    Task<Domain.Enums.VirtualizorTaskState?> RebuildTaskStateAsync(int id, long afterTaskId, CancellationToken ct);
+    Task<VirtualizorTaskState?> RebuildTaskStateAsync(int id, long afterTaskId, CancellationToken ct);
 }
