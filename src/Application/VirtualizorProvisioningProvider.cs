@@ -212,7 +212,7 @@ public sealed class VirtualizorProvisioningProvider : ProvisioningProviderBase, 
     {
         // A missing or whitespace-only serverId is treated as node 0, not as an error. For
         // example, " 12 " gives 12, "" gives 0, and "abc" gives null.
-        string? raw = GetConfig("serverId")?.Trim();
+        string? raw = GetConfig(VirtualizorConfigKeys.ServerId)?.Trim();
         if (string.IsNullOrEmpty(raw))
         {
             return 0;

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.Json;
+using Renrelia.Hostpanel.Plugins.Virtualizor.Infrastructure.Configuration;
 
 namespace Renrelia.Hostpanel.Plugins.Virtualizor.Infrastructure;
 
@@ -27,7 +28,7 @@ internal sealed class VirtualizorAnswer
         get
         {
             // Only the top level is checked; an error nested deeper is not seen.
-            return Root.TryGetProperty("error", out var e) && !IsEmpty(e);
+            return Root.TryGetProperty(VirtualizorActs.Error, out var e) && !IsEmpty(e);
         }
     }
 
@@ -38,7 +39,7 @@ internal sealed class VirtualizorAnswer
     {
         get
         {
-            return Root.TryGetProperty("done", out var d) && !IsEmpty(d);
+            return Root.TryGetProperty(VirtualizorActs.Done, out var d) && !IsEmpty(d);
         }
     }
 

@@ -50,7 +50,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         }
 
         VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
-            VirtualizorCall.Get(GetServerOperation, "managevps", Arg("vpsid", id)),
+            VirtualizorCall.Get(GetServerOperation, VirtualizorActs.ManageServer, Arg(VirtualizorActs.VpsId, id)),
             ct);
         if (answer.Failure is { } failure)
         {
@@ -71,7 +71,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         CancellationToken ct)
     {
         VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
-            VirtualizorCall.Get(ListServersOperation, "vs", Arg("page", page), Arg("reslen", _limits.PageSize)),
+            VirtualizorCall.Get(ListServersOperation, VirtualizorActs.Servers, Arg(VirtualizorActs.Page, page), Arg(VirtualizorActs.PageSize, _limits.PageSize)),
             ct);
         if (answer.Failure is { } failure)
         {
@@ -137,7 +137,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         for (int page = 1; page <= _limits.MaxPages; page++)
         {
             VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
-                VirtualizorCall.Get("list plans", "plans", Arg("page", page), Arg("reslen", _limits.PageSize)),
+                VirtualizorCall.Get("list plans", VirtualizorActs.Plans, Arg(VirtualizorActs.Page, page), Arg(VirtualizorActs.PageSize, _limits.PageSize)),
                 ct);
             if (answer.Failure is { } failure)
             {
@@ -169,7 +169,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         CancellationToken ct)
     {
         VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
-            VirtualizorCall.Get("list templates", "ostemplates"),
+            VirtualizorCall.Get("list templates", VirtualizorActs.Templates),
             ct);
 
         return answer.Failure is { } failure
@@ -187,7 +187,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         {
             Arg("addvps", 1),
             Arg("uid", server.OwnerId),
-            Arg("serid", server.NodeId),
+            Arg(VirtualizorActs.NodeId, server.NodeId),
             Arg("plid", server.PlanId),
             Arg("osid", server.OsId),
             new("hostname", server.Hostname),
@@ -203,7 +203,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         }
 
         VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
-            VirtualizorCall.Post("create server", [new KeyValuePair<string, string>("act", "addvs")], arguments),
+            VirtualizorCall.Post("create server", [new KeyValuePair<string, string>(VirtualizorActs.Act, VirtualizorActs.AddServer)], arguments),
             ct);
         if (answer.Failure is { } failure)
         {
@@ -225,7 +225,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
     {
         // A start accepted by the panel still fails with Unfinished if the power never reads
         // Running within the wait.
-        VirtualizorResult result = await PowerAsync("start server", "start", server, ct);
+        VirtualizorResult result = await PowerAsync("start server", VirtualizorActs.Start, server, ct);
         return result.Failure is null
             ? await WaitForPowerAsync(server.Id, VirtualizorPowerState.Running, ct)
             : result;
@@ -234,7 +234,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
     /// <inheritdoc />
     public async Task<VirtualizorResult> StopAsync(VirtualizorServer server, CancellationToken ct)
     {
-        VirtualizorResult result = await PowerAsync("stop server", "stop", server, ct);
+        VirtualizorResult result = await PowerAsync("stop server", VirtualizorActs.Stop, server, ct);
         return result.Failure is null
             ? await WaitForPowerAsync(server.Id, VirtualizorPowerState.Stopped, ct)
             : result;
@@ -242,20 +242,20 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
 
     /// <inheritdoc />
     public Task<VirtualizorResult> RestartAsync(VirtualizorServer server, CancellationToken ct) =>
-        PowerAsync("restart server", "restart", server, ct);
+        PowerAsync("restart server", VirtualizorActs.Restart, server, ct);
 
     /// <inheritdoc />
     public Task<VirtualizorResult> SuspendAsync(int id, CancellationToken ct) =>
-        SendOnlyAsync(VirtualizorCall.Get("suspend server", "vs", Arg("suspend", id)), ct);
+        SendOnlyAsync(VirtualizorCall.Get("suspend server", VirtualizorActs.Servers, Arg(VirtualizorActs.Suspend, id)), ct);
 
     /// <inheritdoc />
     public Task<VirtualizorResult> UnsuspendAsync(int id, CancellationToken ct) =>
-        SendOnlyAsync(VirtualizorCall.Get("unsuspend server", "vs", Arg("unsuspend", id)), ct);
+        SendOnlyAsync(VirtualizorCall.Get("unsuspend server", VirtualizorActs.Servers, Arg(VirtualizorActs.Unsuspend, id)), ct);
 
     /// <inheritdoc />
     public async Task<VirtualizorResult> DeleteAsync(int id, CancellationToken ct)
     {
-        VirtualizorResult result = await SendOnlyAsync(VirtualizorCall.Get("delete server", "vs", Arg("delete", id)), ct);
+        VirtualizorResult result = await SendOnlyAsync(VirtualizorCall.Get("delete server", VirtualizorActs.Servers, Arg(VirtualizorActs.Delete, id)), ct);
         // Deletion counts as done only once the power read reports NotFound. Any other failure of
         // that read keeps the wait going until the deadline.
         return result.Failure is not null ? result : await WaitAsync(async () =>
@@ -273,7 +273,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         var arguments = new List<KeyValuePair<string, string>>
         {
             Arg("reos", 1),
-            Arg("vpsid", id),
+            Arg(VirtualizorActs.VpsId, id),
             Arg("osid", osId),
             new("newpass", rootPassword),
             new("conf", rootPassword),
@@ -285,7 +285,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         }
 
         return await WriteAsync(
-            VirtualizorCall.Post("rebuild server", [new KeyValuePair<string, string>("act", "rebuild")], arguments),
+            VirtualizorCall.Post("rebuild server", [new KeyValuePair<string, string>(VirtualizorActs.Act, VirtualizorActs.Rebuild)], arguments),
             ct);
     }
 
@@ -297,7 +297,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
     {
         var arguments = new List<KeyValuePair<string, string>>
         {
-            Arg("vpsid", id),
+            Arg(VirtualizorActs.VpsId, id),
             Arg("editvps", 1),
         };
 
@@ -319,7 +319,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
 
         // The server id goes both in the query and in the posted body.
         return WriteAsync(
-            VirtualizorCall.Post("change plan", [new KeyValuePair<string, string>("act", "editvs"), Arg("vpsid", id)], arguments),
+            VirtualizorCall.Post("change plan", [new KeyValuePair<string, string>(VirtualizorActs.Act, VirtualizorActs.EditServer), Arg(VirtualizorActs.VpsId, id)], arguments),
             ct);
     }
 
@@ -327,7 +327,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
     public async Task<VirtualizorResult<VirtualizorBandwidth>> GetBandwidthAsync(int id, CancellationToken ct)
     {
         VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
-            VirtualizorCall.Get("read bandwidth", "vsbandwidth", Arg("vm_ids", id)),
+            VirtualizorCall.Get("read bandwidth", VirtualizorActs.Bandwidth, Arg(VirtualizorActs.VmIds, id)),
             ct);
         if (answer.Failure is { } failure)
         {
@@ -344,7 +344,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
     public async Task<VirtualizorResult<VirtualizorVnc>> GetVncAsync(int id, CancellationToken ct)
     {
         VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
-            VirtualizorCall.Get("read vnc", "vnc", Arg("novnc", id)),
+            VirtualizorCall.Get("read vnc", VirtualizorActs.Vnc, Arg(VirtualizorActs.VncServer, id)),
             ct);
         if (answer.Failure is { } failure)
         {
@@ -411,7 +411,7 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         CancellationToken ct)
     {
         VirtualizorResult<VirtualizorAnswer> answer = await _sender.SendAsync(
-            VirtualizorCall.Get(GetServerOperation, "vs", Arg("vs_status", id)),
+            VirtualizorCall.Get(GetServerOperation, VirtualizorActs.Servers, Arg(VirtualizorActs.Status, id)),
             ct);
         if (answer.Failure is { } failure)
         {
@@ -442,10 +442,10 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         SendOnlyAsync(
             VirtualizorCall.Get(
                 operation,
-                "vs",
-                new KeyValuePair<string, string>("action", action),
-                Arg("serid", server.NodeId),
-                Arg("vpsid", server.Id)),
+                VirtualizorActs.Servers,
+                new KeyValuePair<string, string>(VirtualizorActs.Action, action),
+                Arg(VirtualizorActs.NodeId, server.NodeId),
+                Arg(VirtualizorActs.VpsId, server.Id)),
             ct);
 
     private async Task<VirtualizorResult> SendOnlyAsync(
@@ -520,17 +520,17 @@ internal sealed class VirtualizorApiClient : IVirtualizorApi
         // Filtered and ordered and bounded to the newest row.
         var arguments = new List<KeyValuePair<string, string>>
         {
-            new("act", "tasks"),
-            Arg("vpsid", id),
-            new("action", "rebuildvs"),
-            new("sortcolumn", "actid"),
-            new("sortby", "desc"),
-            Arg("reslen", 1),
+            new(VirtualizorActs.Act, VirtualizorActs.Tasks),
+            Arg(VirtualizorActs.VpsId, id),
+            new(VirtualizorActs.TaskAction, VirtualizorActs.RebuildTaskAction),
+            new(VirtualizorActs.SortColumn, VirtualizorActs.TaskId),
+            new(VirtualizorActs.SortBy, VirtualizorActs.Descending),
+            Arg(VirtualizorActs.PageSize, 1),
         };
 
         if (state is { } wanted)
         {
-            arguments.Add(new KeyValuePair<string, string>("status", TaskStatusWord(wanted)));
+            arguments.Add(new KeyValuePair<string, string>(VirtualizorActs.TaskStatus, TaskStatusWord(wanted)));
         }
 
         VirtualizorCall call = new(

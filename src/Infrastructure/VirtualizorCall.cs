@@ -1,4 +1,5 @@
 using Renrelia.Hostpanel.Plugins.Virtualizor.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.Virtualizor.Infrastructure.Configuration;
 
 namespace Renrelia.Hostpanel.Plugins.Virtualizor.Infrastructure;
 
@@ -16,7 +17,7 @@ internal sealed record VirtualizorCall(
         string operation,
         string act,
         params KeyValuePair<string, string>[] arguments)
-        => new(operation, [new KeyValuePair<string, string>("act", act), .. arguments], Form: null);
+        => new(operation, [new KeyValuePair<string, string>(VirtualizorActs.Act, act), .. arguments], Form: null);
 
     /// <summary>
     /// Unlike Get, the query is passed through as given, so no `act` is added here and the caller

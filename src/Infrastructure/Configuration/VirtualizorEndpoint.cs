@@ -60,7 +60,7 @@ public sealed class VirtualizorEndpoint
         {
             // A malformed server address throws ArgumentException, which is treated like any other
             // unusable setting and gives null instead of failing the install.
-            baseAddress = PanelServerAddress.BaseUri(server, 4085);
+            baseAddress = PanelServerAddress.BaseUri(server, VirtualizorConnectionDefaults.Port);
         }
         catch (ArgumentException)
         {
@@ -79,12 +79,12 @@ public sealed class VirtualizorEndpoint
         // The caller's parameters come first and the protocol ones are appended after them.
         var parts = new List<KeyValuePair<string, string>>();
         parts.AddRange(query);
-        parts.Add(new KeyValuePair<string, string>("adminapikey", _key));
-        parts.Add(new KeyValuePair<string, string>("adminapipass", _password));
-        parts.Add(new KeyValuePair<string, string>("api", "json"));
+        parts.Add(new KeyValuePair<string, string>(VirtualizorActs.AdminKey, _key));
+        parts.Add(new KeyValuePair<string, string>(VirtualizorActs.AdminPassword, _password));
+        parts.Add(new KeyValuePair<string, string>(VirtualizorActs.Format, VirtualizorActs.Json));
         // The signature is recomputed from the password on every call.
         parts.Add(new KeyValuePair<string, string>(
-            "apikey", VirtualizorSignature.Create(_password)));
+            VirtualizorActs.Signature, VirtualizorSignature.Create(_password)));
 
         // Each name and value is escaped separately, so an "&" or "=" inside a secret cannot split
         // or forge an argument. IsUsableSecret does not exclude them.
@@ -94,7 +94,7 @@ public sealed class VirtualizorEndpoint
                 + ValueSeparator + Uri.EscapeDataString(pair.Value)));
 
         // The path is always /index.php, replacing any path on the base address.
-        return new UriBuilder(BaseAddress) { Path = "/index.php", Query = line }.Uri;
+        return new UriBuilder(BaseAddress) { Path = VirtualizorConnectionDefaults.Path, Query = line }.Uri;
     }
 
     /// <summary>

@@ -39,7 +39,7 @@ internal sealed class VirtualizorMarkStore : IVirtualizorMarks
         var key = Key(vpsId, VirtualizorMark.Suspended);
         if (suspended)
         {
-            await _store.SetAsync(key, "1", ct);
+            await _store.SetAsync(key, VirtualizorMarkKeys.SetValue, ct);
         }
         else
         {
