@@ -135,9 +135,9 @@ internal sealed class VirtualizorLifecycleOperations
     {
         // determine whether these conditions affords the terminate to succeed
         var loaded = await VirtualizorServerAccess.LoadAsync(api, service, ct);
-        if (loaded.Failure is { } began)
+        if (loaded.Failure is { } failure)
         {
-            if (began == VirtualizorFailure.NotFound)
+            if (failure == VirtualizorFailure.NotFound)
             {
                 // a server gone already never needs another delete, only its marks are cleared
                 if (VirtualizorIds.TryParse(service.ProvisioningRef, out var id))
@@ -153,16 +153,16 @@ internal sealed class VirtualizorLifecycleOperations
                 return PanelActionResult.AlreadyDone();
             }
 
-            return VirtualizorServerAccess.ActionFor(began);
+            return VirtualizorServerAccess.ActionFor(failure);
         }
 
         var server = loaded.Value;
 
         // delete the server, then clear its marks
-        var done = await api.DeleteAsync(server.Id, ct);
-        if (done.Failure is { } ended)
+        var deleted = await api.DeleteAsync(server.Id, ct);
+        if (deleted.Failure is { } deleteFailure)
         {
-            return VirtualizorServerAccess.ActionFor(ended);
+            return VirtualizorServerAccess.ActionFor(deleteFailure);
         }
 
         // Marks are cleared only after the delete succeeds; a failed delete keeps them so a retry
@@ -184,9 +184,9 @@ internal sealed class VirtualizorLifecycleOperations
     {
         // determine whether these conditions affords the rebuild to succeed
         var loaded = await VirtualizorServerAccess.LoadAsync(api, context.Service, ct);
-        if (loaded.Failure is { } began)
+        if (loaded.Failure is { } failure)
         {
-            return VirtualizorServerAccess.ValueFor<VirtualServerRootPassword>(began);
+            return VirtualizorServerAccess.ValueFor<VirtualServerRootPassword>(failure);
         }
 
         var server = loaded.Value;
@@ -271,9 +271,9 @@ internal sealed class VirtualizorLifecycleOperations
         // The marker is cleared as soon as the panel answers, whether it accepted or refused,
         // because it only has to survive an attempt interrupted before any answer came back.
         await marks.ClearPendingRebuildAsync(server.Id, ct);
-        if (rebuilt.Failure is { } failure)
+        if (rebuilt.Failure is { } rebuildFailure)
         {
-            return VirtualizorServerAccess.ValueFor<VirtualServerRootPassword>(failure);
+            return VirtualizorServerAccess.ValueFor<VirtualServerRootPassword>(rebuildFailure);
         }
 
         _logger.LogInformation("Virtualizor server of service {ServiceId} rebuild started.", context.Service.ServiceId);
@@ -292,9 +292,9 @@ internal sealed class VirtualizorLifecycleOperations
         CancellationToken ct)
     {
         var loaded = await VirtualizorServerAccess.LoadAsync(api, context.Service, ct);
-        if (loaded.Failure is { } began)
+        if (loaded.Failure is { } failure)
         {
-            return VirtualizorServerAccess.ActionFor(began);
+            return VirtualizorServerAccess.ActionFor(failure);
         }
 
         var server = loaded.Value;
@@ -315,9 +315,9 @@ internal sealed class VirtualizorLifecycleOperations
 
         // determine the configured plan still exists
         var plans = await api.ListPlansAsync(ct);
-        if (plans.Failure is { } hid)
+        if (plans.Failure is { } planFailure)
         {
-            return VirtualizorServerAccess.ActionFor(hid);
+            return VirtualizorServerAccess.ActionFor(planFailure);
         }
 
         var plan = plans.Value.FirstOrDefault(candidate => candidate.Id == planId);
