@@ -30,9 +30,7 @@ internal sealed class VirtualizorPowerOperations
             return VirtualizorServerAccess.ActionFor(failure);
         }
 
-        // Value is read only after the failure check above has returned, which is why it is taken
-        // as present.
-        var server = loaded.Value!;
+        var server = loaded.Value;
         // The hold is checked before the power state, so a suspended server that is running
         // reports as suspended, not as already done.
         if (await marks.IsSuspendedAsync(server.Id, ct))
@@ -71,7 +69,7 @@ internal sealed class VirtualizorPowerOperations
             return VirtualizorServerAccess.ActionFor(failure);
         }
 
-        var server = loaded.Value!;
+        var server = loaded.Value;
         // Stop has no suspension check, so a suspended server can still be shut down.
         if (server.Power == VirtualizorPowerState.Stopped)
         {
@@ -104,7 +102,7 @@ internal sealed class VirtualizorPowerOperations
             return VirtualizorServerAccess.ActionFor(failure);
         }
 
-        var server = loaded.Value!;
+        var server = loaded.Value;
         if (await marks.IsSuspendedAsync(server.Id, ct))
         {
             return VirtualizorServerAccess.Suspended();
@@ -143,7 +141,7 @@ internal sealed class VirtualizorPowerOperations
             return VirtualizorServerAccess.ActionFor(failure);
         }
 
-        var server = loaded.Value!;
+        var server = loaded.Value;
         if (await marks.IsSuspendedAsync(server.Id, ct))
         {
             return PanelActionResult.AlreadyDone();
@@ -179,7 +177,7 @@ internal sealed class VirtualizorPowerOperations
             return VirtualizorServerAccess.ActionFor(failure);
         }
 
-        var server = loaded.Value!;
+        var server = loaded.Value;
         // Whether the server is held is decided by the mark alone. A server suspended without the
         // mark completes as already done here and is never sent the order.
         if (!await marks.IsSuspendedAsync(server.Id, ct))
