@@ -7,9 +7,9 @@ namespace Renrelia.Hostpanel.Plugins.Virtualizor.Domain;
 /// </summary>
 /// <param name="Id">The guest's identifier here.</param>
 /// <param name="Hostname">The fully-qualified domain name the guest carries.</param>
-/// <param name="OwnerId">The bearer the guest belongs to here, or zero when no bearer holds it.</param>
+/// <param name="OwnerId">The owner the guest belongs to.</param>
 /// <param name="NodeId">The node the guest runs on, or zero when it is not placed.</param>
-/// <param name="Power">Whether the guest is running, paused, stopped or unknown.</param>
+/// <param name="Power">Whether the guest is running or stopped.</param>
 /// <param name="IpAddress">
 /// The primary address the guest holds, or <see langword="null"/> when it holds none.
 /// </param>

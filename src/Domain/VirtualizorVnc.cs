@@ -4,7 +4,7 @@ namespace Renrelia.Hostpanel.Plugins.Virtualizor.Domain;
 /// The means of reaching a Virtualizor guest's console.
 /// </summary>
 /// <param name="Host">The address the console is reached at.</param>
-/// <param name="Port">The port the console is reached at here, or zero when it is not known.</param>
+/// <param name="Port">The port the console is reached at.</param>
 /// <param name="Password">The credential the console is opened with, or <see langword="null"/> when the panel gave none.</param>
 public sealed record VirtualizorVnc(string Host, int Port, string? Password)
 {
